@@ -348,12 +348,11 @@ namespace LANNOTRA
         private void cboCntEdge_SelectedIndexChanged(object sender, EventArgs e)
         {
             // activated stays false while the edge is being written and the combo box may be
-            // reloaded.
+            // reloaded, and while the constructor loads it, so that loading writes nothing.
+            if (!activated)
+                return;
             activated = false;
             uint edge = 0;
-
-            //Falling Edge reads back as 0, Rising Edge reads back as 1
-            UpdateCntEdgeUI((uint)cboCntEdge.SelectedIndex);
 
             // A mask with one bit set per DI channel, used when all counters count on the rising
             // edge.
@@ -365,6 +364,9 @@ namespace LANNOTRA
                 edge = 0;
             else
                 edge = Utility.BitToLong(val, gIO.module.diCh);
+
+            //Falling Edge writes 0, Rising Edge the mask of all DI channels
+            UpdateCntEdgeUI(edge);
             activated = true;
         }
 

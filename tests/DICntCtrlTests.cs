@@ -8,13 +8,11 @@ using Xunit;
 
 public class DICntCtrlTests
 {
-    private ModuleSim sim;
+    private readonly ModuleSim sim = new ModuleSim(0, 1, 8);
 
-    //Opens the panel for a CIO that reaches an in-process ModuleSim with 8 DI channels
-    private DICntCtrl Open(int diCh, int aiCh = 0, int protocol = 0, uint mask = 0, bool offline = false)
+    //Opens the panel for a CIO that reaches the in-process ModuleSim with 8 DI channels
+    private DICntCtrl Open(int diCh, int aiCh = 0, int protocol = 0, bool offline = false)
     {
-        sim = new ModuleSim(0, 1, 8);
-        sim.mask = mask;
         CIO io = new CIO();
         io.port = sim.Port;
         io.netAddress = 1;
@@ -91,8 +89,27 @@ public class DICntCtrlTests
     [InlineData(1, 0x80u, 1)]
     public void SelectorShowsTheModulesEdge(int protocol, uint mask, int index)
     {
-        DICntCtrl ctrl = Open(8, protocol: protocol, mask: mask);
+        sim.mask = mask;
+        DICntCtrl ctrl = Open(8, protocol: protocol);
         Assert.Equal(index, ((ComboBox)Find(ctrl, "cboCntEdge")).SelectedIndex);
+    }
+
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1)]
+    public void EdgeSelectorWritesEveryChannelsEdgeAndOpeningWritesNothing(int protocol)
+    {
+        sim.ff = 0x05;
+        ComboBox cboCntEdge = (ComboBox)Find(Open(8, protocol: protocol), "cboCntEdge");
+        Assert.All(sim.commands, c => Assert.True(c == "$01C" || c == "$01E", c));
+
+        cboCntEdge.SelectedIndex = 1;
+        Assert.Equal(0xFFu, sim.mask);
+        Assert.Equal(protocol == 0 ? 0x85 : 0x05, sim.ff);
+
+        cboCntEdge.SelectedIndex = 0;
+        Assert.Equal(0u, sim.mask);
+        Assert.Equal(0x05, sim.ff);
     }
 
     [Fact]
