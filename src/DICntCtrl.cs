@@ -214,6 +214,10 @@ namespace LANNOTRA
             // so "Clr12" gives 12. Renaming the buttons in InitDI breaks this lookup.
             chIndex = Convert.ToInt16(((Button)sender).Name.Substring(3));
             status = ClearDICnt(chIndex);
+            if (status == 0)
+                ReadDICnt(chIndex);
+            else
+                EventCenter.Raise("Counter " + chIndex + " was not cleared", "ClearDICnt failed ");
         }
 
         public void UpdateCnt()
@@ -270,9 +274,10 @@ namespace LANNOTRA
 
         private void LoadCntEdgeUI()
         {
-            byte CC = 0;
-            byte TT = 0;
-            byte FF = 0;
+            // A failed read changes none of these, so the cached config is kept.
+            byte CC = gIO.CC;
+            byte TT = gIO.TT;
+            byte FF = gIO.FF;
 
             CmdDebug cmdDebug = new CmdDebug("GetCountEdge");
             uint edge = 0;

@@ -113,6 +113,19 @@ public class DICntCtrlTests
     }
 
     [Fact]
+    public void EdgeChangeAfterAFailedConfigReadKeepsTTAndCC()
+    {
+        ComboBox cboCntEdge = (ComboBox)Find(Open(8), "cboCntEdge");
+        //The module stops answering address 01, so the write and its read-back fail
+        sim.address = 2;
+        cboCntEdge.SelectedIndex = 1;
+        sim.address = 1;
+        cboCntEdge.SelectedIndex = 1;
+        Assert.Equal(0x40, sim.tt);
+        Assert.Equal(0x0A, sim.cc);
+    }
+
+    [Fact]
     public void UpdateCntShowsEachCountAndErrorForChannelsTheModuleLacks()
     {
         DICntCtrl ctrl = Open(10);
