@@ -337,7 +337,7 @@ namespace LANNOTRA
                 else
                     FF = (byte)(gIO.FF | 0x80);
 
-                status = Protocol.SetModuleConfig(gIO, ref cmdDebug, (byte)gIO.netAddress, (byte)gIO.TT, (byte)gIO.CC, FF);
+                status = Protocol.SetModuleConfig(gIO, ref cmdDebug, (byte)gIO.netAddress, gIO.TT, gIO.CC, FF);
                 //TT and CC do not change, only FF does.
 
                 LoadCntEdgeUI();
