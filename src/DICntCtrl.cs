@@ -62,7 +62,7 @@ namespace LANNOTRA
             {
                 int startX = 127;
                 int nNumBoxWidth = 60;
-                int nBoxDefaultWidth = 90;
+                int nRowHeight = 90;
                 int nBoxSeperation = 15;
                 int nDICntLabelHeight = 18;
 
@@ -158,7 +158,7 @@ namespace LANNOTRA
                         lbDICh[i].Text = "CH: " + i.ToString("D2");
 
                         //Next or first row
-                        lbDICh[i].Location = new System.Drawing.Point(20 + (i % 8) * (lbDICh[i].Width + nBoxSeperation), lbCnt.Top + lbCnt.Height + 10 + (i / 8) * nBoxDefaultWidth);
+                        lbDICh[i].Location = new System.Drawing.Point(20 + (i % 8) * (lbDICh[i].Width + nBoxSeperation), lbCnt.Top + lbCnt.Height + 10 + (i / 8) * nRowHeight);
                         this.Controls.Add(lbDICh[i]);
 
                         //Create DICnt00 in one row below DI_DICh01
@@ -173,7 +173,7 @@ namespace LANNOTRA
 
                         // The row offset uses lbDICh[0], so every row keeps the same spacing below
                         // its channel labels.
-                        lbDICnt[i].Location = new System.Drawing.Point(20 + (i % 8) * (lbDICh[i].Width + nBoxSeperation), lbDICh[0].Top + lbDICh[0].Height + 5 + (i / 8) * nBoxDefaultWidth);
+                        lbDICnt[i].Location = new System.Drawing.Point(20 + (i % 8) * (lbDICh[i].Width + nBoxSeperation), lbDICh[0].Top + lbDICh[0].Height + 5 + (i / 8) * nRowHeight);
                         this.Controls.Add(lbDICnt[i]);
 
                         //Create a Clr0 button below the individual counter for each channel
@@ -183,7 +183,7 @@ namespace LANNOTRA
                         btnClr[i].Name = "Clr" + i;
                         btnClr[i].Text = "Clear";
 
-                        btnClr[i].Location = new System.Drawing.Point(20 + (i % 8) * (btnClr[i].Width + nBoxSeperation), lbDICnt[0].Top + lbDICh[0].Height + 10 + (i / 8) * nBoxDefaultWidth);
+                        btnClr[i].Location = new System.Drawing.Point(20 + (i % 8) * (btnClr[i].Width + nBoxSeperation), lbDICnt[0].Top + lbDICh[0].Height + 10 + (i / 8) * nRowHeight);
                         this.Controls.Add(btnClr[i]);
                         btnClr[i].Click += new EventHandler(this.ClrCntButtonHandler);
                     }
