@@ -234,18 +234,18 @@ namespace LANNOTRA
         private short ReadDICnt(int chIndex)
         {
             short status = 0;
-            uint cnt1 = 0;
+            uint cnt = 0;
             CmdDebug cmdDebug = new CmdDebug("ReadDICnt");
 
             //Don't perform read if offlineflag is set...
             if (!this.OffLineFlag)
             {
-                status = DIOProtocol.ReadDICnt(gIO, ref cmdDebug, chIndex, ref cnt1);
+                status = DIOProtocol.ReadDICnt(gIO, ref cmdDebug, chIndex, ref cnt);
                 if (status == 0)
                 {
                     // A status of 0 means the read succeeded. Any other value shows "Error" in
                     // place of the count.
-                    this.lbDICnt[chIndex].Text = cnt1.ToString();
+                    this.lbDICnt[chIndex].Text = cnt.ToString();
                 }
                 else
                 {
