@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
+using Protocol;
 
 namespace LANNOTRA
 {
@@ -15,7 +16,7 @@ namespace LANNOTRA
         /// <summary>
         ///  Sends "$AA" + cmd and returns in reply what follows "!AA" in the module's reply
         /// </summary>
-        public static short SendCmd(CIO io, ref global::Protocol.CmdDebug cmdDebug, string cmd, out string reply)
+        public static short SendCmd(CIO io, ref CmdDebug cmdDebug, string cmd, out string reply)
         {
             reply = null;
             cmdDebug.sent = "$" + io.netAddress.ToString("X2") + cmd;
@@ -59,7 +60,7 @@ namespace LANNOTRA
         /// <summary>
         ///  Sends "$AA" + cmd and parses the reply after "!AA" as a number in the given style
         /// </summary>
-        public static short ReadValue(CIO io, ref global::Protocol.CmdDebug cmdDebug, string cmd, NumberStyles style, ref uint value)
+        public static short ReadValue(CIO io, ref CmdDebug cmdDebug, string cmd, NumberStyles style, ref uint value)
         {
             string reply;
             uint parsed;
@@ -72,7 +73,7 @@ namespace LANNOTRA
             return 0;
         }
 
-        public static short GetModuleConfig(CIO io, ref global::Protocol.CmdDebug cmdDebug, ref byte TT, ref byte CC, ref byte FF)
+        public static short GetModuleConfig(CIO io, ref CmdDebug cmdDebug, ref byte TT, ref byte CC, ref byte FF)
         {
             uint config = 0;
             short status = ReadValue(io, ref cmdDebug, "C", NumberStyles.AllowHexSpecifier, ref config);
@@ -85,7 +86,7 @@ namespace LANNOTRA
             return status;
         }
 
-        public static short SetModuleConfig(CIO io, ref global::Protocol.CmdDebug cmdDebug, byte newAddress, byte TT, byte CC, byte FF)
+        public static short SetModuleConfig(CIO io, ref CmdDebug cmdDebug, byte newAddress, byte TT, byte CC, byte FF)
         {
             string reply;
             return SendCmd(io, ref cmdDebug, "W" + newAddress.ToString("X2") + TT.ToString("X2") + CC.ToString("X2") + FF.ToString("X2"), out reply);
